@@ -113,8 +113,8 @@ namespace NurApiDotNet
             for (int i = 0; i < scanr.Length; i++)
             {
                 // Each entry sits n bytes after the previous one. For example, with n = 12, entry
-                // 3 starts at ptr + 36. ToInt32 assumes addresses fit in 32 bits.
-                IntPtr p = new IntPtr(ptr.ToInt32() + (n * i));
+                // 3 starts at ptr + 36. ToInt64 keeps the whole 64-bit address.
+                IntPtr p = new IntPtr(ptr.ToInt64() + (n * i));
                 scanr[i] = (ScanChannelInfo)System.Runtime.InteropServices.Marshal.PtrToStructure(p, typeof(ScanChannelInfo));
             }
 
@@ -840,9 +840,9 @@ namespace NurApiDotNet
         public event EventHandler<NurEventArgs> ConnectedEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { d += value; }
+            add { mDevConnectedHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { d -= value; }
+            remove { mDevConnectedHandler -= value; }
         }
 
         /// <summary>
@@ -851,9 +851,9 @@ namespace NurApiDotNet
         public event EventHandler<NurEventArgs> DisconnectedEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { f += value; }
+            add { mDevRemovedHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { f -= value; }
+            remove { mDevRemovedHandler -= value; }
         }
 
         /// <summary>
@@ -862,9 +862,9 @@ namespace NurApiDotNet
         public event EventHandler<BootEventArgs> BootEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { g += value; }
+            add { mProgramProgressHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { g -= value; }
+            remove { mProgramProgressHandler -= value; }
         }
 
         /// <summary>
@@ -873,9 +873,9 @@ namespace NurApiDotNet
         public event EventHandler<LogEventArgs> LogEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { h += value; }
+            add { mLogMessageHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { h -= value; }
+            remove { mLogMessageHandler -= value; }
         }
 
         /// <summary>
@@ -884,9 +884,9 @@ namespace NurApiDotNet
         public event EventHandler<PrgEventArgs> PrgEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { j += value; }
+            add { mPrgProgressHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { j -= value; }
+            remove { mPrgProgressHandler -= value; }
         }
 
         /// <summary>
@@ -895,98 +895,98 @@ namespace NurApiDotNet
         public event EventHandler<DevInfoEventArgs> DevInfoEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { k += value; }
+            add { mDevInfoHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { k -= value; }
+            remove { mDevInfoHandler -= value; }
         }
 
         public event EventHandler<ClientInfoEventArgs> ClientConnectedEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { l += value; }
+            add { mClientConnectedHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { l -= value; }
+            remove { mClientConnectedHandler -= value; }
         }
 
         public event EventHandler<ClientInfoEventArgs> ClientDisconnectedEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { m += value; }
+            add { mClientDisconnectedHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { m -= value; }
+            remove { mClientDisconnectedHandler -= value; }
         }
 
         public event EventHandler<PeriodicInventoryEventArgs> PeriodicInventoryEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { n += value; }
+            add { mPeriodicInventoryStateChangedHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { n -= value; }
+            remove { mPeriodicInventoryStateChangedHandler -= value; }
         }
 
         public event EventHandler<IOChangeEventArgs> IOChangeEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { o += value; }
+            add { mIOChangedHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { o -= value; }
+            remove { mIOChangedHandler -= value; }
         }
 
         public event EventHandler<TraceTagEventArgs> TraceTagEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { p += value; }
+            add { mTraceTagHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { p -= value; }
+            remove { mTraceTagHandler -= value; }
         }
 
         public event EventHandler<TriggerReadEventArgs> TriggerReadEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { q += value; }
+            add { mTriggerReadHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { q -= value; }
+            remove { mTriggerReadHandler -= value; }
         }
 
         public event EventHandler<InventoryStreamEventArgs> InventoryStreamEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { r += value; }
+            add { mInventoryStreamHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { r -= value; }
+            remove { mInventoryStreamHandler -= value; }
         }
 
         // same args
         public event EventHandler<InventoryStreamEventArgs> InventoryExEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { u += value; }
+            add { mInventoryExtendedStreamHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { u -= value; }
+            remove { mInventoryExtendedStreamHandler -= value; }
         }
 
         public event EventHandler<NXPAlarmStreamEventArgs> NXPAlarmStreamEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { v += value; }
+            add { mEASAlarmStreamHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { v -= value; }
+            remove { mEASAlarmStreamHandler -= value; }
         }
 
         public event EventHandler<EPCEnumStreamEventArgs> EPCEnumStreamEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { w += value; }
+            add { mEPCEnumStreamHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { w -= value; }
+            remove { mEPCEnumStreamHandler -= value; }
         }
 
         public event EventHandler<UnknownNotifyEventArgs> UnknownNotifyEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { x += value; }
+            add { mUnknownNotificationHandler += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { x -= value; }
+            remove { mUnknownNotificationHandler -= value; }
         }
     }
 }

@@ -1672,7 +1672,7 @@ namespace NurApiDotNet
                     for (int i = 0; i < tagsInModule; i++)
                     {
                         // Marshal PtrToStructure requires absolute position for the struct.
-                        IntPtr ptr = new IntPtr((Int32)tagBuffer + (i * itemsize));
+                        IntPtr ptr = new IntPtr(tagBuffer.ToInt64() + (i * itemsize));
                         // Record i starts i * itemsize bytes past tagBuffer.
                         TagData td = (TagData)Marshal.PtrToStructure(ptr, typeof(TagData));
                         // Only tags that AddTag reports as added are counted.
@@ -1763,7 +1763,7 @@ namespace NurApiDotNet
 					for (int i = 0; i < tagsInModule; i++)
 					{
 						// Marshal PtrToStructure requires absolute position for the struct.
-						IntPtr ptr = new IntPtr((Int32)tagBuffer + (i * itemsize));
+						IntPtr ptr = new IntPtr(tagBuffer.ToInt64() + (i * itemsize));
 						// Record i starts i * itemsize bytes past tagBuffer; with itemsize S the
 						// third record sits at offset 2S.
 						TagDataEx td = (TagDataEx)Marshal.PtrToStructure(ptr, typeof(TagDataEx));
@@ -1836,7 +1836,7 @@ namespace NurApiDotNet
 					for (int i = 0; i < tagsInModule; i++)
 					{
 						// Marshal PtrToStructure requires absolute position for the struct.
-						IntPtr ptr = new IntPtr((Int32)tagBuffer + (i * itemsize));
+						IntPtr ptr = new IntPtr(tagBuffer.ToInt64() + (i * itemsize));
 						// Offsets use the TagData size the buffer was allocated with.
 						TagData td = (TagData)Marshal.PtrToStructure(ptr, typeof(TagData));
 						if (mTagStorage.AddTag(new Tag(this, ref td)))
