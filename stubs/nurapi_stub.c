@@ -166,7 +166,7 @@ static int hexval(char c)
 static void trim(char *s)
 {
     int n = strlen(s);
-    while (n > 0 && (s[n - 1] == ' ' || s[n - 1] == '\t' || s[n - 1] == '\r'))
+    while (n > 0 && strchr(" \t\r\n", s[n - 1]))
         s[--n] = 0;
 }
 
