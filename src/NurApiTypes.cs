@@ -41,11 +41,11 @@ namespace NurApiDotNet
         /// <summary>
         /// Handle value of a NurApi without a native instance.
         /// </summary>
-        public static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
+        static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
         /// <summary>
         /// Native success code.
         /// </summary>
-        public const int ERROR_NONE = 0;
+        const int ERROR_NONE = 0;
 
         static List<ComPort> comports = new List<ComPort>();
         static List<UsbDevice> usbdevices = new List<UsbDevice>();
