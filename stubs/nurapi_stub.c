@@ -246,9 +246,6 @@ static void defaults(Api *a)
     ModuleSetup *s = &a->setup;
     memset(s, 0, sizeof(*s));
     s->linkFreq = 256000;
-    s->txLevel = 0;
-    s->inventoryQ = 0;
-    s->inventoryRounds = 0;
     s->antennaMask = 0x0F;
     s->scanSingleTriggerTimeout = 500;
     s->inventoryTriggerTimeout = 1000;
@@ -1058,7 +1055,7 @@ static int set_hoptable(Api *a, const unsigned *freqs, unsigned n, unsigned chTi
                         unsigned lf, unsigned tari)
 {
     NEED_CONN();
-    if (n == 0 || n > MAX_FREQS || (freqs == NULL))
+    if (n == 0 || n > MAX_FREQS || freqs == NULL)
         return ERR_INVALID_PARAMETER;
     memcpy(a->hop.freqs, freqs, n * sizeof(unsigned));
     a->hop.count = n;
