@@ -27,6 +27,7 @@
 #define ERR_NOT_CONNECTED 0x1002
 #define ERR_FILE 0x1003
 #define ERR_BUSY 0x1004
+#define ERR_INVALID_HANDLE 0x1005
 
 #define N_LOG 1
 #define N_PERIODIC_INVENTORY 2
@@ -101,7 +102,8 @@ typedef struct {
 
 typedef void (*NotifyFn)(void *h, unsigned ts, int type, const void *data, int len);
 
-typedef struct {
+typedef struct Api {
+    struct Api *next; /* the list of live handles */
     pthread_mutex_t mu; /* guards the tag memory; recursive, so a handler may call back in */
     Reader rd;
     NotifyFn cb;
@@ -142,7 +144,25 @@ static const struct { const char *name; unsigned base, spacing, count; } regions
 #define NREGIONS ((int)(sizeof(regions) / sizeof(regions[0])))
 static int usbAutoConnect;
 
-#define API Api *a = (Api *)h
+static Api *handles; /* every handle that NurApiCreate gave and NurApiFree has not freed */
+static pthread_mutex_t handlesMu = PTHREAD_MUTEX_INITIALIZER;
+
+/* Finds h among the live handles; with drop set, also takes it out of the list. */
+static int live(void *h, int drop)
+{
+    pthread_mutex_lock(&handlesMu);
+    Api **p = &handles;
+    while (*p && *p != h)
+        p = &(*p)->next;
+    int found = *p != NULL;
+    if (found && drop)
+        *p = (*p)->next;
+    pthread_mutex_unlock(&handlesMu);
+    return found;
+}
+
+#define API_OR(fail) Api *a = (Api *)h; if (!live(h, 0)) return fail
+#define API API_OR(ERR_INVALID_HANDLE)
 #define NEED_CONN() do { if (!a->connected) return ERR_NOT_CONNECTED; } while (0)
 #define NEED_SIZE(T) do { if (size != sizeof(T)) return ERR_INVALID_LENGTH; } while (0)
 
@@ -297,6 +317,10 @@ void *NurApiCreate(void)
     a->commTimeout = 3000;
     strcpy(a->logPath, "nurapi.log");
     defaults(a);
+    pthread_mutex_lock(&handlesMu);
+    a->next = handles;
+    handles = a;
+    pthread_mutex_unlock(&handlesMu);
     return a;
 }
 
@@ -311,6 +335,7 @@ int NurApiFree(void *h)
     NurApiStopServer(h);
     a->cb = NULL;
     NurApiDisconnect(h);
+    live(h, 1);
     pthread_mutex_destroy(&a->mu);
     free(a);
     return ERR_NONE;
@@ -678,7 +703,7 @@ int NurApiSetTitle(void *h, const char *title)
 
 int NurApiGetCommTimeout(void *h, unsigned *timeout)
 {
-    API;
+    API_OR(0);
     *timeout = a->commTimeout;
     return 1;
 }
@@ -1537,7 +1562,7 @@ int NurApiSetLogFilePath(void *h, const char *path)
 /* The marshaller frees the returned copy. */
 char *NurApiGetLogFilePath(void *h)
 {
-    API;
+    API_OR(NULL);
     return strdup(a->logPath);
 }
 

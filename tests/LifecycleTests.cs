@@ -46,6 +46,8 @@ namespace NurApiDotNet.Tests
             Assert.Equal("API not created", Assert.Throws<NurApiException>(() => api.GetTimestamp()).Message);
             Assert.Equal("API not created", Assert.Throws<NurApiException>(() => api.FetchTags()).Message);
             Assert.False(api.IsConnected());
+            // Title has no wrapper check: the native library refuses the freed handle itself.
+            Assert.Equal(ErrInvalidHandle, ErrorOf(() => api.Title = "Gate"));
             Assert.Throws<ObjectDisposedException>(() => api.Dispose());
         }
 

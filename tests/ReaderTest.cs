@@ -21,7 +21,7 @@ namespace NurApiDotNet.Tests
 
         // Error codes of the stand-in.
         public const int ErrInvalidCommand = 1, ErrInvalidParameter = 5;
-        public const int ErrTransport = 0x1001, ErrNotConnected = 0x1002, ErrFile = 0x1003;
+        public const int ErrTransport = 0x1001, ErrNotConnected = 0x1002, ErrFile = 0x1003, ErrInvalidHandle = 0x1005;
 
         readonly List<NurApi> apis = new List<NurApi>();
         readonly List<string> files = new List<string>();
