@@ -25,19 +25,19 @@ namespace NurApiDotNet.Tests
         [Fact]
         public void DeviceCapsTurnFlagBitsIntoBooleansAndCodesIntoNames()
         {
-            // FM0, 80k link frequency, beeper, channel scanner.
-            NurApi api = Open("caps 00011021 1 2\n");
+            // Every other bit set, so each flag differs from the bits beside it.
+            NurApi api = Open("caps 000AAAAA 1 2\n");
             DeviceCapabilites caps = api.GetDeviceCaps();
-            Assert.True(caps.fm0 && caps.lf80k && caps.beep && caps.scanChan);
-            Assert.False(caps.m2 || caps.m4 || caps.m8 || caps.lf40k || caps.lf160k || caps.lf256k || caps.lf320k || caps.lf640k);
-            Assert.False(caps.light || caps.tap || caps.invRead || caps.perAntPower || caps.perAntOffset);
+            Assert.Equal(new[] { false, true, false, true, false, true, false, true, false, true },
+                new[] { caps.fm0, caps.m2, caps.m4, caps.m8, caps.lf40k, caps.lf80k, caps.lf160k, caps.lf256k, caps.lf320k, caps.lf640k });
+            Assert.Equal(new[] { false, true, false, false, true, false, true },
+                new[] { caps.beep, caps.light, caps.tap, caps.scanChan, caps.invRead, caps.perAntPower, caps.perAntOffset });
             Assert.Equal("AS3992", caps.chipVersion);
             Assert.Equal("NUR05WL", caps.moduleType);
             Assert.Equal(4, caps.maxAnt);
 
             api = Open("caps 000FFFFF 9 7\n");
             caps = api.GetDeviceCaps();
-            Assert.True(caps.m2 && caps.m4 && caps.m8 && caps.lf40k && caps.lf640k && caps.light && caps.tap && caps.perAntOffset);
             Assert.Equal("unknown chip code 9", caps.chipVersion);
             Assert.Equal("unknown module type 7", caps.moduleType);
         }

@@ -46,6 +46,7 @@ namespace NurApiDotNet.Tests
         {
             NurApi api = Open("");
             Assert.Equal(0, api.SimpleInventory().numTagsFound);
+            Assert.Equal(0, api.Inventory(1, 0, 0).numTagsFound);
             Assert.Equal(0, api.InventorySelectByEPC(0, 0, 0, false, Epc1).numTagsFound);
             Assert.Equal(0, api.FetchTags().Count);
             api.Disconnect();

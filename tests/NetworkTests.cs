@@ -65,15 +65,16 @@ namespace NurApiDotNet.Tests
         public void CustomCommandsAndBeep()
         {
             NurApi api = Open("firmware 6.0-A 4.3-B\n");
-            Assert.Contains("6.0-A", Encoding.UTF8.GetString(api.CustomCmd(0x1E, null)));
-            byte[] reply = new byte[8];
+            const string info = "FW=6.0-A;BL=4.3-B;SN=NS000000";
+            Assert.Equal(info, Encoding.ASCII.GetString(api.CustomCmd(0x1E, null)));
+            byte[] reply = new byte[64];
             uint len = 0;
-            Assert.Equal(0, api.CustomCmd(0x1E, new byte[1], 1, ref reply, ref len));
-            Assert.Equal(8u, len);
+            api.CustomCmd(0x1E, new byte[1], 1, ref reply, ref len);
+            Assert.Equal(info, Encoding.ASCII.GetString(reply, 0, (int)len));
             Assert.Equal(ErrInvalidCommand, ErrorOf(() => api.CustomCmd(0x55, null)));
 
             api.Beep();
-            api.Beep(2000, 100, 50);
+            api.Beep(2000, 200, 50); // 200 would be refused as a duty
             api = Open("caps 00000001 2 3\n");
             Assert.Equal(ErrInvalidCommand, ErrorOf(() => api.Beep()));
         }

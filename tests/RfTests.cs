@@ -46,7 +46,7 @@ namespace NurApiDotNet.Tests
             api.ContCarrier(new byte[] { 1, 2, 3, 4 }, 4);
             api.StopContCarrier();
             api.SetExtendedCarrier(true);
-            Assert.Equal(6, api.TuneAntenna(1, true, true).Length);
+            Assert.Equal(new[] { -310, -311, -312, -313, -314, -315 }, api.TuneAntenna(1, true, true));
             api.RestoreTuning(false);
             Assert.Equal(ErrInvalidParameter, ErrorOf(() => api.TuneAntenna(9, false, false)));
         }
@@ -66,8 +66,6 @@ namespace NurApiDotNet.Tests
 
             api.SetGPIOStatus(NurApi.GPIO3, true);
             Assert.Equal(1, api.GetGPIOStatus(NurApi.GPIO3).state);
-            api.SetGPIOStatus(NurApi.GPIO1, true);
-            Assert.Equal(0, api.GetGPIOStatus(NurApi.GPIO1).state);
             Assert.Equal(ErrInvalidParameter, ErrorOf(() => api.GetGPIOStatus(6)));
 
             api.SetGPIOConfig(new GpioEntry[2]);

@@ -54,6 +54,9 @@ namespace NurApiDotNet.Tests
             NurApi api = Open();
             Assert.Equal("Invalid number antennas.", Assert.Throws<NurApiException>(() => api.AntennaPower = new[] { 1, 2, 3 }).Message);
             ModuleSetup setup = api.GetModuleSetup();
+            setup.perAntPower = new int[3];
+            Assert.Equal("Invalid setup.perAntPower field",
+                Assert.Throws<NurApiException>(() => api.SetModuleSetup(NurApi.SETUP_PERANTPOWER, ref setup)).Message);
             setup.perAntOffset = new int[2];
             Assert.Equal("Invalid setup.perAntOffset field",
                 Assert.Throws<NurApiException>(() => api.SetModuleSetup(NurApi.SETUP_PERANTOFFSET, ref setup)).Message);
@@ -120,8 +123,8 @@ namespace NurApiDotNet.Tests
             string file = TempFile("");
             uint errFlags = 0;
             api.SetCustomHoptable(new uint[] { 866300, 865700, 867500 }, 3, 300, 10, 160000, 25);
-            api.SaveHoptable(file, true, true);
-            Assert.StartsWith("#", File.ReadAllText(file));
+            api.SaveHoptable(file, false, true);
+            Assert.DoesNotContain("#", File.ReadAllText(file));
             api.SetCustomHoptable(new uint[] { 902750 }, 1, 400, 0, 256000, 25);
             api.LoadHoptable(file, ref errFlags);
             CustomHoptable table = api.GetCustomHoptable();
