@@ -196,6 +196,7 @@ namespace NurApiDotNet
             comports.Clear();
             NurApiDll.NurCOMEnumPortFunction ecfp = new NurApiDll.NurCOMEnumPortFunction(COMPortEnum);
             NurApiDll.NurCOMEnumeratePorts(Marshal.GetFunctionPointerForDelegate(ecfp), IntPtr.Zero);
+            GC.KeepAlive(ecfp);
             
             return comports;
         }
@@ -223,6 +224,7 @@ namespace NurApiDotNet
             usbdevices.Clear();
             NurApiDll.NurUSBEnumDeviceFunction eudf = new NurApiDll.NurUSBEnumDeviceFunction(USBDeviceEnum);
             NurApiDll.NurUSBEnumerateDevices(Marshal.GetFunctionPointerForDelegate(eudf), IntPtr.Zero);
+            GC.KeepAlive(eudf);
 
             return usbdevices;
         }
