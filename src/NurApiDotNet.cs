@@ -24,7 +24,7 @@ namespace NurApiDotNet
             {
                 // Only the flagged part of the setup is requested, and only this field of the
                 // result is used.
-                return GetModuleSetup(64).inventorySession;
+                return GetModuleSetup(SETUP_INVSESSION).inventorySession;
             }
             set
             {
@@ -34,7 +34,7 @@ namespace NurApiDotNet
                 set.inventorySession = value;
                 // The flag must match the field assigned above, or the module applies a different
                 // value than the one that was set.
-                SetModuleSetup(64, ref set);
+                SetModuleSetup(SETUP_INVSESSION, ref set);
                 ReleaseSetup(set);
             }
         }
@@ -48,13 +48,13 @@ namespace NurApiDotNet
         {
             get
             {
-                return GetModuleSetup(128).inventoryRounds;
+                return GetModuleSetup(SETUP_INVROUNDS).inventoryRounds;
             }
             set
             {
                 ModuleSetup set = GetSetup();
                 set.inventoryRounds = value;
-                SetModuleSetup(128, ref set);
+                SetModuleSetup(SETUP_INVROUNDS, ref set);
                 ReleaseSetup(set);
             }
         }
@@ -103,13 +103,13 @@ namespace NurApiDotNet
         {
             get
             {
-                return GetModuleSetup(1024).inventoryTriggerTimeout;
+                return GetModuleSetup(SETUP_INVENTORYTO).inventoryTriggerTimeout;
             }
             set
             {
                 ModuleSetup set = GetSetup();
                 set.inventoryTriggerTimeout = value;
-                SetModuleSetup(1024, ref set);
+                SetModuleSetup(SETUP_INVENTORYTO, ref set);
                 ReleaseSetup(set);
             }
         }
@@ -382,7 +382,7 @@ namespace NurApiDotNet
                 ModuleSetup setup = GetModuleSetup();
                 // Exactly four values are required. SetModuleSetup rejects any perAntPower array
                 // whose length is not 4, and the copy below writes into that four-entry array.
-                if (value.Length != 4)
+                if (value.Length != MAX_ANTENNAS)
                 {
                     throw new NurApiException("Invalid number antennas.");
                 }
@@ -469,14 +469,14 @@ namespace NurApiDotNet
             {
                 // The native side receives a fixed-size structure, so a missing or wrong-length
                 // array would not marshal as four entries.
-                if (setup.perAntPower == null || setup.perAntPower.Length != 4)
+                if (setup.perAntPower == null || setup.perAntPower.Length != MAX_ANTENNAS)
                     throw new NurApiException("Invalid setup.perAntPower field");
             }
 
             //Check that perAntOffset field is sufficient for setting
             if ((setupFlags & SETUP_PERANTOFFSET) != 0)
             {
-                if (setup.perAntOffset == null || setup.perAntOffset.Length != 4)
+                if (setup.perAntOffset == null || setup.perAntOffset.Length != MAX_ANTENNAS)
                     throw new NurApiException("Invalid setup.perAntOffset field");
             }
 
@@ -589,7 +589,7 @@ namespace NurApiDotNet
         }
 
         /// <summary>
-        /// Extene4d version that accepts flags to parametrize the storing 
+        /// Extended version that accepts flags to parametrize the storing 
         /// operation.
         /// </summary>
         /// <param name="flags">Flags, see SetupSaveFlags documentation.</param>
@@ -1344,16 +1344,15 @@ namespace NurApiDotNet
             {
                 throw new NurApiException("GetDeviceCaps", ret);
             }
-            // Each capability is a single bit of flagSet1. Some bits are tested with literal
-            // shifts and others with named constants.
-            caps.fm0 = (nCaps.flagSet1 & (1 << 0)) != 0;
-            caps.m2 = (nCaps.flagSet1 & (1 << 1)) != 0;
-            caps.m4 = (nCaps.flagSet1 & (1 << 2)) != 0;
-            caps.m8 = (nCaps.flagSet1 & (1 << 3)) != 0;
-            caps.lf40k = (nCaps.flagSet1 & (1 << 4)) != 0;
+            // Each capability is a single bit of flagSet1.
+            caps.fm0 = (nCaps.flagSet1 & NUR_DC_RXDECFM0) != 0;
+            caps.m2 = (nCaps.flagSet1 & NUR_DC_RXDECM2) != 0;
+            caps.m4 = (nCaps.flagSet1 & NUR_DC_RXDECM4) != 0;
+            caps.m8 = (nCaps.flagSet1 & NUR_DC_RXDECM8) != 0;
+            caps.lf40k = (nCaps.flagSet1 & NUR_DC_RXLF40k) != 0;
             caps.lf80k = (nCaps.flagSet1 & NUR_DC_RXLF80k) != 0;
-            caps.lf160k = (nCaps.flagSet1 & (1 << 6)) != 0;
-            caps.lf256k = (nCaps.flagSet1 & (1 << 7)) != 0;
+            caps.lf160k = (nCaps.flagSet1 & NUR_DC_RXLF160k) != 0;
+            caps.lf256k = (nCaps.flagSet1 & NUR_DC_RXLF256k) != 0;
             caps.lf320k = (nCaps.flagSet1 & NUR_DC_RXLF320k) != 0;
             caps.lf640k = (nCaps.flagSet1 & NUR_DC_RXLF640k) != 0;
             caps.light = (nCaps.flagSet1 & NUR_DC_HASLIGHT) != 0;
@@ -1374,20 +1373,20 @@ namespace NurApiDotNet
             caps.maxGPIO = nCaps.curCfgMaxGPIO;
 
             // Chip codes 1 and 2 have names. Any other code is kept in the text so it is not lost.
-            if (nCaps.chipVersion == 1)
+            if (nCaps.chipVersion == CHIPVER_AS3992)
                 caps.chipVersion = "AS3992";
-            else if (nCaps.chipVersion == 2)
+            else if (nCaps.chipVersion == CHIPVER_AS3993)
                 caps.chipVersion = "AS3993";
             else
                 caps.chipVersion = "unknown chip code " + nCaps.chipVersion;
 
             // Module types 1 to 3 have names. Any other value is kept in the text so it can still
             // be identified.
-            if (nCaps.moduleType == 1)
+            if (nCaps.moduleType == MODULETYPE_NUR05W)
                 caps.moduleType = "NUR05W";
-            else if (nCaps.moduleType == 2)
+            else if (nCaps.moduleType == MODULETYPE_NUR05WL)
                 caps.moduleType = "NUR05WL";
-            else if (nCaps.moduleType == 3)
+            else if (nCaps.moduleType == MODULETYPE_NUR05WL2)
                 caps.moduleType = "NUR05WL2";
             else
                 caps.moduleType = "unknown module type " + nCaps.moduleType;
