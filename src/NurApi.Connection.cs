@@ -155,7 +155,6 @@ namespace NurApiDotNet
         /// </summary>
         public double GetReflectedPowerValue(uint freq)
         {
-            double res;
             int value = 0;
 
             if (hApi == INVALID_HANDLE_VALUE)
@@ -164,10 +163,8 @@ namespace NurApiDotNet
             int err = NurApiDll.NurApiGetReflectedPowerValue(hApi, freq, ref value);
             if (err != 0)
                 throw new NurApiException("GetReflectedPowerValue", err);
-            res = value;
-            res = res / 1000;
 
-            return res;
+            return value / 1000.0;
         }
 
 

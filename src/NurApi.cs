@@ -1124,14 +1124,14 @@ namespace NurApiDotNet
 		/// <summary>
 		/// Helper routine to convert hex digits to numbers.
 		/// </summary>
-		/// <param name="isdigit">One char numeric value.</param>
+		/// <param name="digit">One char numeric value.</param>
 		/// <returns>Numeric value of the digit or -1 if it is not a hex digit.</returns>
-		private static int xdigitvalue(char isdigit)
+		private static int xdigitvalue(char digit)
 		{
 			// Maps '0'-'9', 'a'-'f' and 'A'-'F' to 0-15; any other char gives -1.
-			if (isdigit >= '0' && isdigit <= '9') return isdigit - '0';
-			if (isdigit >= 'a' && isdigit <= 'f') return 10 + isdigit - 'a';
-			if (isdigit >= 'A' && isdigit <= 'F') return 10 + isdigit - 'A';
+			if (digit >= '0' && digit <= '9') return digit - '0';
+			if (digit >= 'a' && digit <= 'f') return 10 + digit - 'a';
+			if (digit >= 'A' && digit <= 'F') return 10 + digit - 'A';
 			return -1;
 		}
 
