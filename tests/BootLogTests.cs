@@ -5,7 +5,7 @@ using Xunit;
 
 namespace NurApiDotNet.Tests
 {
-    /// <summary>Jobs 13 and 14: boot, firmware programming and logging.</summary>
+    /// <summary>Boot, firmware programming and logging.</summary>
     public class BootLogTests : ReaderTest
     {
         [Fact]

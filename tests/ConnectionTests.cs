@@ -6,7 +6,7 @@ using Xunit;
 
 namespace NurApiDotNet.Tests
 {
-    /// <summary>Job 2: find and connect a reader.</summary>
+    /// <summary>Find and connect a reader.</summary>
     public class ConnectionTests : ReaderTest
     {
         const string Ports = "com 3 Reader A\ncom 5 Reader B\nusb /dev/nurusb0 USB reader\nintegrated\n";

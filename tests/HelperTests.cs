@@ -3,7 +3,7 @@ using Xunit;
 
 namespace NurApiDotNet.Tests
 {
-    /// <summary>Job 16: the static helpers.</summary>
+    /// <summary>The static helpers.</summary>
     public class HelperTests : ReaderTest
     {
         [Fact]

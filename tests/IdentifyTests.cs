@@ -2,7 +2,7 @@ using Xunit;
 
 namespace NurApiDotNet.Tests
 {
-    /// <summary>Job 3: identify the module.</summary>
+    /// <summary>Identify the module.</summary>
     public class IdentifyTests : ReaderTest
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace NurApiDotNet.Tests
 {
-    /// <summary>Jobs 6, 7 and 8: single inventories, tag storage, periodic inventory.</summary>
+    /// <summary>Single inventories, tag storage, periodic inventory.</summary>
     public class InventoryTests : ReaderTest
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace NurApiDotNet.Tests
 {
-    /// <summary>Job 1: create, attach, dispose, and the old-native paths.</summary>
+    /// <summary>Create, attach, dispose, and the old-native paths.</summary>
     public class LifecycleTests : ReaderTest
     {
         [DllImport("NurApi.dll")]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace NurApiDotNet.Tests
 {
-    /// <summary>Jobs 11 and 12: network, custom commands and beep.</summary>
+    /// <summary>Network, custom commands and beep.</summary>
     public class NetworkTests : ReaderTest
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace NurApiDotNet.Tests
 {
-    /// <summary>Job 15: notifications on a UI thread, and the dispatch of every notification type.</summary>
+    /// <summary>Notifications on a UI thread, and the dispatch of every notification type.</summary>
     public class NotificationTests : ReaderTest
     {
         [Fact]

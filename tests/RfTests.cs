@@ -3,7 +3,7 @@ using Xunit;
 
 namespace NurApiDotNet.Tests
 {
-    /// <summary>Jobs 9 and 10: RF, hop tables and GPIO.</summary>
+    /// <summary>RF, hop tables and GPIO.</summary>
     public class RfTests : ReaderTest
     {
         [Fact]

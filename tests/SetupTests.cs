@@ -6,7 +6,7 @@ using Xunit;
 
 namespace NurApiDotNet.Tests
 {
-    /// <summary>Jobs 4 and 5: module setup, and setup and hop table files.</summary>
+    /// <summary>Module setup, and setup and hop table files.</summary>
     public class SetupTests : ReaderTest
     {
         static void Check(NurApi api, string field, Action set, Func<object> get, object expected)
