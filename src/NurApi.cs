@@ -1158,7 +1158,7 @@ namespace NurApiDotNet
 						throw new Exception();
 					// Shifts the previous nibble up. bits is cleared after each full byte, so it
 					// never holds more than two digits.
-					bits = (byte)((bits << 4) | (byte)chval);
+					bits = (byte)((bits << 4) | chval);
 					// i was already incremented, so an even i means a pair is complete; i > 0
 					// always holds here.
 					if (i > 0 && ((i % 2) == 0))
